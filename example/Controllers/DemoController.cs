@@ -1,3 +1,5 @@
+using ELROLIN.AspNetCore.Mvc.Attrs;
+using ELROLIN.AspNetCore.Mvc.Example.Models;
 using ELROLIN.Core.Domain;
 using ELROLIN.Core.Exceptions;
 using Microsoft.AspNetCore.Mvc;
@@ -11,6 +13,8 @@ namespace ELROLIN.AspNetCore.Mvc.Example.Controllers
     [Route("api/demo")]
     public class DemoController : ControllerBase
     {
+        private static long _runCount;
+
         /// <summary>
         /// 按查询参数抛出业务异常
         /// </summary>
@@ -28,6 +32,33 @@ namespace ELROLIN.AspNetCore.Mvc.Example.Controllers
         public IActionResult Crash()
         {
             throw new InvalidOperationException("unexpected failure");
+        }
+
+        /// <summary>
+        /// 下单：数量不大于0时返回失败结果
+        /// </summary>
+        [HttpPost("orders")]
+        public IActionResult CreateOrder(OrderModel order)
+        {
+            if (order.Quantity <= 0)
+            {
+                var failed = new CallResult { Code = EnumStateCode.data_state_apply_error, Message = "数量必须大于0" };
+                return new JsonResult(failed) { StatusCode = 200 };
+            }
+
+            var orderNo = Interlocked.Increment(ref _runCount);
+            return new JsonResult(CallResult.Ok(new { orderNo, order.ProductId, order.Quantity }, "下单成功"));
+        }
+
+        /// <summary>
+        /// 询价：不做防抖动检查，每次都执行
+        /// </summary>
+        [NoAntiShake]
+        [HttpPost("quotes")]
+        public IActionResult CreateQuote(OrderModel order)
+        {
+            var quoteNo = Interlocked.Increment(ref _runCount);
+            return new JsonResult(CallResult.Ok(new { quoteNo, order.ProductId, order.Quantity }, "询价成功"));
         }
     }
 }

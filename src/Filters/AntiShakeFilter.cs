@@ -66,7 +66,7 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
                         if (_checkList == null)
                         {
                             var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                                "Content\\json\\antishake_check.json");
+                                "Content", "json", "antishake_check.json");
                             if (File.Exists(file))
                             {
                                 try
@@ -126,7 +126,7 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
                             {
                                 _ignoreQueryParamList = new List<string>();
                                 var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                                    "Content\\json\\antishake_queryparam_ignore.json");
+                                    "Content", "json", "antishake_queryparam_ignore.json");
                                 if (File.Exists(file))
                                 {
                                     try
