@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -52,36 +50,6 @@ namespace ELROLIN.AspNetCore.Mvc.Tests
             Assert.Contains("Cookie:***", log);
             Assert.Contains("BL-AUTH-CODE:***", log);
             Assert.DoesNotContain("secret", log);
-        }
-
-        /// <summary>
-        /// 收集错误日志
-        /// </summary>
-        private class LogSink : ILoggerProvider, ILogger
-        {
-            public List<string> Messages { get; } = new List<string>();
-
-            public ILogger CreateLogger(string categoryName) => this;
-
-            public IDisposable BeginScope<TState>(TState state) => null;
-
-            public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Error;
-
-            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception,
-                Func<TState, Exception, string> formatter)
-            {
-                if (IsEnabled(logLevel))
-                {
-                    lock (Messages)
-                    {
-                        Messages.Add(formatter(state, exception));
-                    }
-                }
-            }
-
-            public void Dispose()
-            {
-            }
         }
     }
 }

@@ -60,5 +60,33 @@ namespace ELROLIN.AspNetCore.Mvc.Example.Controllers
             var quoteNo = Interlocked.Increment(ref _runCount);
             return new JsonResult(CallResult.Ok(new { quoteNo, order.ProductId, order.Quantity }, "询价成功"));
         }
+
+        /// <summary>
+        /// 报表：超过31天的查询在数据库中超时
+        /// </summary>
+        [HttpGet("report")]
+        public IActionResult Report(int days)
+        {
+            return LoadReport(days);
+        }
+
+        /// <summary>
+        /// 报表（POST 查询）
+        /// </summary>
+        [HttpPost("report")]
+        public IActionResult QueryReport(ReportQueryModel query)
+        {
+            return LoadReport(query.Days);
+        }
+
+        private IActionResult LoadReport(int days)
+        {
+            if (days > 31)
+            {
+                throw new InvalidOperationException("报表查询失败", new TimeoutException("数据库执行超时"));
+            }
+
+            return new JsonResult(CallResult.Ok(new { days }, "查询成功"));
+        }
     }
 }
