@@ -1,5 +1,6 @@
 using ELROLIN.AspNetCore.Mvc.Attrs;
 using ELROLIN.AspNetCore.Mvc.Example.Models;
+using ELROLIN.AspNetCore.Mvc.Extensions;
 using ELROLIN.Core.Domain;
 using ELROLIN.Core.Exceptions;
 using Microsoft.AspNetCore.Mvc;
@@ -87,6 +88,27 @@ namespace ELROLIN.AspNetCore.Mvc.Example.Controllers
             }
 
             return new JsonResult(CallResult.Ok(new { days }, "查询成功"));
+        }
+
+        /// <summary>
+        /// 当前客户ID
+        /// </summary>
+        [HttpGet("customer")]
+        public IActionResult Customer()
+        {
+            var customerId = HttpContext.CurrentCustomerId();
+            return new JsonResult(CallResult.Ok(new { customerId, name = HttpContext.CustomerIdName() }, "查询成功"));
+        }
+
+        /// <summary>
+        /// 当前商城用户及权益授权码
+        /// </summary>
+        [HttpGet("mall-user")]
+        public IActionResult MallUser()
+        {
+            var user = HttpContext.CurrentMallUser();
+            var bizAuthCode = HttpContext.GetBizAuthCode();
+            return new JsonResult(CallResult.Ok(new { user.UserId, user.StoreId, bizAuthCode }, "查询成功"));
         }
     }
 }
