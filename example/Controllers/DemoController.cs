@@ -15,6 +15,12 @@ namespace ELROLIN.AspNetCore.Mvc.Example.Controllers
     public class DemoController : ControllerBase
     {
         private static long _runCount;
+        private readonly IConfiguration _configuration;
+
+        public DemoController(IConfiguration configuration)
+        {
+            _configuration = configuration;
+        }
 
         /// <summary>
         /// 按查询参数抛出业务异常
@@ -109,6 +115,64 @@ namespace ELROLIN.AspNetCore.Mvc.Example.Controllers
             var user = HttpContext.CurrentMallUser();
             var bizAuthCode = HttpContext.GetBizAuthCode();
             return new JsonResult(CallResult.Ok(new { user.UserId, user.StoreId, bizAuthCode }, "查询成功"));
+        }
+
+        /// <summary>
+        /// 经服务网关登录
+        /// </summary>
+        [HttpPost("login")]
+        public async Task<IActionResult> Login(LoginModel login)
+        {
+            var result = await this.LoginAsync(_configuration, login.OrgId, login.UserName, login.Password, login.StoreId);
+            return new JsonResult(CallResult.Ok(new { token = result.Item1.Data, user = result.Item2 }, result.Item1.Message));
+        }
+
+        /// <summary>
+        /// 经服务网关运维登录
+        /// </summary>
+        [HttpPost("operation-login")]
+        public async Task<IActionResult> OperationLogin(LoginModel login)
+        {
+            var result = await this.OperationLoginAsync(_configuration, login.OrgId, login.UserName, login.Password,
+                login.StoreId);
+            return new JsonResult(CallResult.Ok(new { token = result.Item1.Data, user = result.Item2 }, result.Item1.Message));
+        }
+
+        /// <summary>
+        /// 当前登录用户
+        /// </summary>
+        [HttpGet("me")]
+        public IActionResult Me()
+        {
+            return new JsonResult(CallResult.Ok(this.CurrentUser(), "查询成功"));
+        }
+
+        /// <summary>
+        /// 当前运维用户
+        /// </summary>
+        [HttpGet("operation-me")]
+        public IActionResult OperationMe()
+        {
+            return new JsonResult(CallResult.Ok(HttpContext.CurrentOperationUser(), "查询成功"));
+        }
+
+        /// <summary>
+        /// 微信开放平台登录地址
+        /// </summary>
+        [HttpGet("wx-login-url")]
+        public async Task<IActionResult> WxLoginUrl(string callbackUrl)
+        {
+            return new JsonResult(await this.GetWxOpenLoginUrlAsync(_configuration, callbackUrl));
+        }
+
+        /// <summary>
+        /// 微信开放平台登录完成
+        /// </summary>
+        [HttpGet("wx-login")]
+        public async Task<IActionResult> WxLogin(string code, string state)
+        {
+            var result = await this.WxOpenLoginAsync(_configuration, code, state);
+            return new JsonResult(CallResult.Ok(new { bind = result.Item1.Data, user = result.Item2 }, result.Item1.Message));
         }
     }
 }
