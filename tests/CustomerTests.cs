@@ -1,4 +1,5 @@
 using System;
+using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
@@ -6,6 +7,8 @@ using System.Text;
 using System.Threading.Tasks;
 using ELROLIN.Core.Domain;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -18,14 +21,26 @@ namespace ELROLIN.AspNetCore.Mvc.Tests
     public class CustomerTests : IClassFixture<WebApplicationFactory<Program>>
     {
         private readonly HttpClient _client;
+        private readonly TokenValidationParameters _tokenValidation;
 
         public CustomerTests(WebApplicationFactory<Program> factory)
         {
             _client = factory.CreateClient();
+            _tokenValidation = factory.Services.GetRequiredService<TokenValidationParameters>();
         }
 
         /// <summary>
-        /// 未签名的令牌（这些调用不校验签名）
+        /// 以示例宿主的密钥签名的商城用户令牌
+        /// </summary>
+        private string MallToken(string jti)
+        {
+            var credentials = new SigningCredentials(_tokenValidation.IssuerSigningKey, SecurityAlgorithms.HmacSha256);
+            return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(
+                claims: new[] { new Claim("jti", jti) }, expires: DateTime.UtcNow.AddMinutes(5), signingCredentials: credentials));
+        }
+
+        /// <summary>
+        /// 未签名的令牌（客户ID不校验签名）
         /// </summary>
         private static string Token(object payload)
         {
@@ -72,7 +87,7 @@ namespace ELROLIN.AspNetCore.Mvc.Tests
         public async Task MallUserFromJtiAndShopId()
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "api/demo/mall-user");
-            request.Headers.Add("authori-zation", Token(new { jti = "{\"id\":42,\"realName\":\"张三\"}" }));
+            request.Headers.Add("authori-zation", MallToken("{\"id\":42,\"realName\":\"张三\"}"));
             request.Headers.Add("shop-id", "7");
             request.Headers.Add("BL-AUTH-CODE", "biz-1");
             var response = await _client.SendAsync(request);
@@ -84,12 +99,14 @@ namespace ELROLIN.AspNetCore.Mvc.Tests
         }
 
         [Fact]
-        public async Task MallUserWithoutTokenIsUnauthorizedAndBizCodeIsNullWithoutHeader()
+        public async Task MallUserWithoutSignedTokenIsUnauthorizedAndBizCodeIsNullWithoutHeader()
         {
             var (status, _) = await GetAsync("api/demo/mall-user", null, null);
-            var (_, noCode) = await GetAsync("api/demo/mall-user", "authori-zation", Token(new { jti = "{\"id\":1}" }));
+            var (unsignedStatus, _) = await GetAsync("api/demo/mall-user", "authori-zation", Token(new { jti = "{\"id\":1}" }));
+            var (_, noCode) = await GetAsync("api/demo/mall-user", "authori-zation", MallToken("{\"id\":1}"));
 
             Assert.Equal(HttpStatusCode.Unauthorized, status);
+            Assert.Equal(HttpStatusCode.Unauthorized, unsignedStatus);
             Assert.Equal(JTokenType.Null, noCode.Data["bizAuthCode"].Type);
         }
     }

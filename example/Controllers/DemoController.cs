@@ -50,7 +50,7 @@ namespace ELROLIN.AspNetCore.Mvc.Example.Controllers
             if (order.Quantity <= 0)
             {
                 var failed = new CallResult { Code = EnumStateCode.data_state_apply_error, Message = "数量必须大于0" };
-                return new JsonResult(failed) { StatusCode = 200 };
+                return new JsonResult(failed);
             }
 
             var orderNo = Interlocked.Increment(ref _runCount);

@@ -16,6 +16,7 @@ using ELROLIN.Core.Extensions;
 using System.Net.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
 using ELROLIN.Core.Domain;
 using CSRedis;
 
@@ -99,10 +100,15 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
 
         private static IEnumerable<Claim> ParseClaimsFromJwt(string jwt)
         {
-            var payload = jwt.Split('.')[1];
+            var parts = jwt.Split('.');
+
+            if (parts.Length < 2)
+                throw new ELROLINException("登录凭证无效", Core.Domain.EnumStateCode.data_state_apply_error, EnumExtensions.ToInt(HttpStatusCode.Unauthorized));
+
+            var payload = parts[1];
             var jsonBytes = ParseBase64WithoutPadding(payload);
             var keyValuePairs = JsonConvert.DeserializeObject<Dictionary<string, object>>(Encoding.UTF8.GetString(jsonBytes));
-            return keyValuePairs.Select(kvp => new Claim(kvp.Key, kvp.Value.ToString()));
+            return keyValuePairs.Select(kvp => new Claim(kvp.Key, kvp.Value?.ToString() ?? string.Empty));
         }
 
         private static byte[] ParseBase64WithoutPadding(string input)
@@ -135,7 +141,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
                 //从url获取
                 if (context.Request.QueryString.HasValue)
                 {
-                    var _auth_regex = Regex.Match(context.Request.QueryString.Value, "[\\&\\?]?auth=([^&]+)");
+                    var _auth_regex = Regex.Match(context.Request.QueryString.Value, "[\\&\\?]auth=([^&]+)");
 
                     if (_auth_regex.Success && _auth_regex.Groups != null && _auth_regex.Groups.Count > 1)
                     {
@@ -229,6 +235,16 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
             if (authModel.Key == null)
                 throw new ELROLINException("未找到授权信息", Core.Domain.EnumStateCode.data_state_apply_error, EnumExtensions.ToInt(HttpStatusCode.Unauthorized));
 
+            try
+            {
+                // 校验令牌签名
+                new JwtSecurityTokenHandler().ValidateToken(authModel.Value, context.Resolve<TokenValidationParameters>(), out _);
+            }
+            catch (Exception e) when (e is SecurityTokenException || e is ArgumentException)
+            {
+                throw new ELROLINException("登录凭证无效", Core.Domain.EnumStateCode.data_state_apply_error, EnumExtensions.ToInt(HttpStatusCode.Unauthorized));
+            }
+
             var shopIdModel = context.Request.Headers.FirstOrDefault(x => x.Key.ToLower() == "shop-id");
 
             var _claims = ParseClaimsFromJwt(authModel.Value);
@@ -243,9 +259,10 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
                 currentUser.UserId = user.id;
             }
 
-            if (shopIdModel.Key != null)
+            if (shopIdModel.Key != null && !string.IsNullOrEmpty(shopIdModel.Value))
             {
-                var shopId = Convert.ToInt64((string)shopIdModel.Value);
+                if (!long.TryParse(shopIdModel.Value, out var shopId))
+                    throw new ELROLINException("店铺ID无效", Core.Domain.EnumStateCode.data_state_apply_error, EnumExtensions.ToInt(HttpStatusCode.BadRequest));
 
                 currentUser.StoreId = shopId;
             }
@@ -326,7 +343,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
                 var response = await httpClient.PostAsync("auth/login", content);
 
                 if (!response.IsSuccessStatusCode)
-                    throw new ELROLINException("登录出错", (EnumStateCode)response.StatusCode.ToInt());
+                    throw new ELROLINException("登录出错", EnumStateCode.data_state_apply_error, response.StatusCode.ToInt());
 
                 var responseContent = await response.Content.ReadAsStringAsync();
 

@@ -186,10 +186,13 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
                         // Second gate: only the request that sets the running marker proceeds; a
                         // racer that got past the first check is still answered with the cached
                         // placeholder.
-                        if (!_memoryCache.TryGetValue(runningKey, out _))
+                        lock (_lockObj)
                         {
-                            _memoryCache.Set(runningKey, new object(), TimeSpan.FromSeconds(LimitTime));
-                            isNextStep = true;
+                            if (!_memoryCache.TryGetValue(runningKey, out _))
+                            {
+                                _memoryCache.Set(runningKey, new object(), TimeSpan.FromSeconds(LimitTime));
+                                isNextStep = true;
+                            }
                         }
                     }
 
@@ -234,7 +237,7 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
             {
                 // Round-trips the value through JSON to read Success regardless of its concrete
                 // type.
-                if (context.Result is JsonResult jsonResult && jsonResult.StatusCode == 200)
+                if (context.Result is JsonResult jsonResult && (jsonResult.StatusCode ?? 200) == 200)
                 {
                     //判断响应结果是否成功
                     var result = JsonConvert
@@ -250,13 +253,18 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
                     }
                 }
                 else if (context.Result is ContentResult contentResult && !string.IsNullOrEmpty(contentResult.Content) &&
-                         contentResult.StatusCode == 200)
+                         (contentResult.StatusCode ?? 200) == 200)
                 {
                     //判断响应结果是否成功
                     CallResultBase result = null;
-                    // Non-JSON content makes this throw, and the failure result is then not
-                    // cleared.
-                    result = JsonConvert.DeserializeObject<CallResultBase>(contentResult.Content);
+                    // Content that is not JSON is not a failure result and is left as it is.
+                    try
+                    {
+                        result = JsonConvert.DeserializeObject<CallResultBase>(contentResult.Content);
+                    }
+                    catch (JsonException)
+                    {
+                    }
                     if (result != null && !result.Success)
                     {
                         //移除缓存
