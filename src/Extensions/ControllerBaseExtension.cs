@@ -33,7 +33,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
             return $"u-login:{sid}";
         }
 
-        public static string CustomerIdName(this HttpContext content) => ELROLIN_CUSTOMER_ID;
+        public static string CustomerIdName(this HttpContext httpContext) => ELROLIN_CUSTOMER_ID;
         /// <summary>
         /// 客户Id
         /// </summary>
@@ -141,11 +141,11 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
                 //从url获取
                 if (context.Request.QueryString.HasValue)
                 {
-                    var _auth_regex = Regex.Match(context.Request.QueryString.Value, "[\\&\\?]auth=([^&]+)");
+                    var authMatch = Regex.Match(context.Request.QueryString.Value, "[\\&\\?]auth=([^&]+)");
 
-                    if (_auth_regex.Success && _auth_regex.Groups != null && _auth_regex.Groups.Count > 1)
+                    if (authMatch.Success && authMatch.Groups != null && authMatch.Groups.Count > 1)
                     {
-                        token_str = _auth_regex.Groups[1].Value;
+                        token_str = authMatch.Groups[1].Value;
 
                         token_str = System.Web.HttpUtility.UrlDecode(token_str);
                     }
@@ -247,9 +247,9 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
 
             var shopIdModel = context.Request.Headers.FirstOrDefault(x => x.Key.ToLower() == "shop-id");
 
-            var _claims = ParseClaimsFromJwt(authModel.Value);
+            var claims = ParseClaimsFromJwt(authModel.Value);
 
-            var user = JsonConvert.DeserializeAnonymousType(_claims.FirstOrDefault(x => x.Type.ToLower() == "jti")?.Value ?? "{}", new { id = 0, realName = "" });
+            var user = JsonConvert.DeserializeAnonymousType(claims.FirstOrDefault(x => x.Type.ToLower() == "jti")?.Value ?? "{}", new { id = 0, realName = "" });
 
 
             var currentUser = new CurrentLoginUserModel();
@@ -294,9 +294,9 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
             if (currentUser.LimitUseQty > 0)
             {
                 var loginKey = GetLoginKey(sid);
-                var uesQtyKey = $"{loginKey}:use_qty";
+                var useQtyKey = $"{loginKey}:use_qty";
                 //使用数量
-                long useQty = cache.IncrBy(uesQtyKey, 1);
+                long useQty = cache.IncrBy(useQtyKey, 1);
 
                 if (useQty == 1)
                 {
@@ -305,7 +305,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
 
                     if (ttl > 0)
                     {
-                        cache.Expire(uesQtyKey, (int)ttl);
+                        cache.Expire(useQtyKey, (int)ttl);
                     }
                 }
 

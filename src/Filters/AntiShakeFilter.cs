@@ -170,10 +170,10 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
                     if (!_memoryCache.TryGetValue(key, out CallResult callResult))
                     {
                         //随机延迟一定时长(0~100)，尽可能再减少防抖动失效风险
-                        var millionseconds = new Random((int) DateTime.Now.Ticks).Next(0, 100);
-                        if (millionseconds > 0)
+                        var milliseconds = new Random((int) DateTime.Now.Ticks).Next(0, 100);
+                        if (milliseconds > 0)
                         {
-                            System.Threading.Thread.Sleep(millionseconds);
+                            System.Threading.Thread.Sleep(milliseconds);
                         }
 
                         // Placeholder the caller receives if a duplicate arrives before the first

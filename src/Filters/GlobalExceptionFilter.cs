@@ -31,7 +31,7 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
         private readonly IMemoryCache _memoryCache;
         private readonly IConfiguration _configuration;
         private readonly bool _circuitEnabled;
-        private const string LogInfoItemNme = "GlobalException";
+        private const string LogInfoItemName = "GlobalException";
         private const string CircuitPrefix = "circuit:";
         private const string CircuitBodyItem = "GlobalException:CircuitBody";
         /// <summary>
@@ -111,10 +111,10 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
             if (request.Method.ToLower().Equals("post"))
             {
                 // 若计算熔断 Key 时已读过请求 Body 并缓存其文本，则复用，避免重复读流
-                if (context.HttpContext.Items.TryGetValue(CircuitBodyItem, out var __cachedBody)
-                    && __cachedBody is string __cachedBodyText)
+                if (context.HttpContext.Items.TryGetValue(CircuitBodyItem, out var cachedBody)
+                    && cachedBody is string cachedBodyText)
                 {
-                    logInfo.RequestBody = __cachedBodyText;
+                    logInfo.RequestBody = cachedBodyText;
                 }
                 else
                 {
@@ -127,7 +127,7 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
                 }
             }
 
-            context.HttpContext.Items[LogInfoItemNme] = logInfo;
+            context.HttpContext.Items[LogInfoItemName] = logInfo;
             await base.OnActionExecutionAsync(context, next);
         }
 
@@ -218,7 +218,7 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
                 context.Result = contentResult;
 
                 //记录错误日志
-                var logInfoItem = context.HttpContext.Items.TryGetValue(LogInfoItemNme, out var item) ? item : null;
+                var logInfoItem = context.HttpContext.Items.TryGetValue(LogInfoItemName, out var item) ? item : null;
                 // The full request log exists only when OnActionExecutionAsync ran; otherwise a
                 // compact route, message and stack summary is logged.
                 if (logInfoItem != null && logInfoItem is RequestResponseLog requestResponse)
