@@ -125,8 +125,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
                     throw new ArgumentOutOfRangeException(nameof(input), "Illegal base64url string!");
             }
 
-            var converted = Convert.FromBase64String(base64);
-            return converted;
+            return Convert.FromBase64String(base64);
         }
 
 
@@ -213,7 +212,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
         /// <returns></returns>
         public static string GetBizAuthCode(this HttpContext context)
         {
-            var authModel = context.Request.Headers.FirstOrDefault(x => x.Key.ToUpper() == "BL-AUTH-CODE");
+            var authModel = context.Request.Headers.FirstOrDefault(x => x.Key.ToUpper() == RequestHeaderDefines.AUTH_CODE_HEADER);
 
             if (authModel.Key == null)
             {
@@ -311,7 +310,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
 
                 if (useQty > currentUser.LimitUseQty)
                 {
-                    throw new ELROLINException("使用次数已达到上限", Core.Domain.EnumStateCode.data_state_apply_error, 409);
+                    throw new ELROLINException("使用次数已达到上限", Core.Domain.EnumStateCode.data_state_apply_error, EnumExtensions.ToInt(HttpStatusCode.Conflict));
                 }
             }
 
@@ -354,7 +353,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
                 var callResult = JsonConvert.DeserializeObject<CallResult<dynamic>>(responseContent);
 
                 if (!callResult.Success)
-                    throw new ELROLINException(callResult.Message, (EnumStateCode)callResult.Code);
+                    throw new ELROLINException(callResult.Message, callResult.Code);
 
                 if (callResult.Data == null || callResult.Data.access_token == null)
                     throw new ELROLINException("响应内容为空", EnumStateCode.data_state_apply_error);
@@ -439,7 +438,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
                 var callResult = JsonConvert.DeserializeObject<CallResult<dynamic>>(responseContent);
 
                 if (!callResult.Success)
-                    throw new ELROLINException(callResult.Message, (EnumStateCode)callResult.Code);
+                    throw new ELROLINException(callResult.Message, callResult.Code);
 
                 return callResult;
             }
@@ -477,7 +476,7 @@ namespace ELROLIN.AspNetCore.Mvc.Extensions
                 var callResult = JsonConvert.DeserializeObject<CallResult<dynamic>>(responseContent);
 
                 if (!callResult.Success)
-                    throw new ELROLINException(callResult.Message, (EnumStateCode)callResult.Code);
+                    throw new ELROLINException(callResult.Message, callResult.Code);
 
                 if (callResult.Data == null)
                     throw new ELROLINException("响应内容为空", EnumStateCode.data_state_apply_error);

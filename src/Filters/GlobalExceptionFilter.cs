@@ -198,9 +198,8 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
                 }
                 else if (ex == null)
                 {
-                    var defaultMsg = EnumStateCode.着急请稍后重试.ToDescription();
                     callResult.Code = EnumStateCode.着急请稍后重试;
-                    callResult.Message = defaultMsg;
+                    callResult.Message = EnumStateCode.着急请稍后重试.ToDescription();
                 }
                 else
                 {
