@@ -9,7 +9,7 @@ using Xunit;
 namespace ELROLIN.AspNetCore.Mvc.Tests
 {
     /// <summary>
-    /// J1：防抖动
+    /// 防抖动
     /// </summary>
     public class AntiShakeTests : IClassFixture<WebApplicationFactory<Program>>
     {

@@ -23,7 +23,7 @@ using Xunit;
 namespace ELROLIN.AspNetCore.Mvc.Tests
 {
     /// <summary>
-    /// J3：数据库超时熔断
+    /// 数据库超时熔断
     /// </summary>
     public class CircuitTests
     {

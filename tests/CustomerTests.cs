@@ -16,7 +16,7 @@ using Xunit;
 namespace ELROLIN.AspNetCore.Mvc.Tests
 {
     /// <summary>
-    /// J6：客户ID；J7：商城用户与权益授权码
+    /// 客户ID、商城用户与权益授权码
     /// </summary>
     public class CustomerTests : IClassFixture<WebApplicationFactory<Program>>
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace ELROLIN.AspNetCore.Mvc.Tests
 {
     /// <summary>
-    /// J2：全局异常处理
+    /// 全局异常处理
     /// </summary>
     public class ExceptionTests
     {

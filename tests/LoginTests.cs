@@ -14,7 +14,7 @@ using Xunit;
 namespace ELROLIN.AspNetCore.Mvc.Tests
 {
     /// <summary>
-    /// J4：登录；J5：当前用户；J8：微信开放平台登录。需要 Redis 与 stubs/AuthGateway
+    /// 登录、当前用户与微信开放平台登录。需要 Redis 与 stubs/AuthGateway
     /// </summary>
     public class LoginTests : IClassFixture<WebApplicationFactory<Program>>
     {

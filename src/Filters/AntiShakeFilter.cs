@@ -146,15 +146,15 @@ namespace ELROLIN.AspNetCore.Mvc.Filters
 
                     // Removes volatile query parameters such as timestamps so resends of the same
                     // request hash to the same key. Example: with "t" ignored, "/a?t=1&x=2"
-                    // becomes "/a?x=2".
+                    // becomes "/a?&x=2".
                     _ignoreQueryParamList.ForEach(paramName =>
                     {
                         var m =
                             System.Text.RegularExpressions.Regex.Match(requestData.Url, @$"[\?\&]+{paramName}=[^&]+");
                         if (m.Success)
                         {
-                            // The leading "?" is kept in the URL and only the "name=value" part
-                            // plus any following separators are cut out.
+                            // A leading "?" is kept in the URL; a leading "&" is cut out with the
+                            // "name=value" part.
                             var replaceValue = m.Value.TrimStart('?');
                             requestData.Url = requestData.Url.Replace(replaceValue, "");
                         }
